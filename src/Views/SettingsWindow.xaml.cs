@@ -808,7 +808,7 @@ public partial class SettingsWindow : Window
     {
         UpdateButton.IsEnabled = false;
         // The button stays disabled until the check finishes, so checks cannot overlap.
-        try { await UpdateService.CheckAsync(explicitCheck: true, owner: this); }
+        try { await UpdateService.CheckAsync(interactive: true, owner: this); }
         finally { UpdateButton.IsEnabled = true; }
     }
 
