@@ -135,14 +135,8 @@ public sealed class DockPreview : Canvas
 		var baseSize = BaseSize;
 		var span = _slots.Count * baseSize + (_slots.Count - 1) * Gap;
 		var left = (ActualWidth - span) / 2;
-		var spread = baseSize * 2.6;
 
 		var moving = false;
-		// Integrate in steps small enough to stay stable, however slow the frames are.
-		var substeps = Math.Max(1, (int)Math.Ceiling(dt * 240));
-		// Each step is at most 1/240 s whatever the frame rate.
-		var step = dt / substeps;
-
 		for (var i = 0; i < _slots.Count; i++)
 		{
 			var slot = _slots[i];
@@ -153,34 +147,10 @@ public sealed class DockPreview : Canvas
 				// Centres come from the resting layout, not the animated sizes, so the targets do
 				// not shift as neighbours grow.
 				var center = left + i * (baseSize + Gap) + baseSize / 2;
-				var distance = Math.Abs(pointer - center);
-				if (distance < spread)
-				{
-					// A raised-cosine falloff gives the full magnification at the slot centre,
-					// half of it at spread/2, and none at spread. With a base of 48 and
-					// magnification 1.8, that is 86.4, 67.2 and 48.
-					target = baseSize * (1 + (_magnification - 1) * (Math.Cos(Math.PI * distance / spread) + 1) / 2);
-				}
+				target = Magnified(baseSize, _magnification, Math.Abs(pointer - center));
 			}
 
-			// One damped spring per slot; use the velocity it left behind.
-			for (var k = 0; k < substeps; k++)
-			{
-				// The damping term 2·√k makes the spring critically damped for unit mass, so sizes
-				// settle without overshoot. With k = 2200 the damping is about 93.8.
-				var acceleration = Stiffness * (target - slot.Size)
-									- 2 * Math.Sqrt(Stiffness) * slot.Velocity;
-				slot.Velocity += acceleration * step;
-				slot.Size += slot.Velocity * step;
-			}
-
-			// Near-settled slots are snapped to the target so the loop can stop.
-			if (Math.Abs(target - slot.Size) < 0.05 && Math.Abs(slot.Velocity) < 2)
-			{
-				slot.Size = target;
-				slot.Velocity = 0;
-			}
-			else
+			if (!Settle(ref slot.Size, ref slot.Velocity, target, dt))
 			{
 				moving = true;
 			}
@@ -194,6 +164,51 @@ public sealed class DockPreview : Canvas
 			_rendering = false;
 			CompositionTarget.Rendering -= OnFrame;
 		}
+	}
+
+	/// <summary>The size a slot grows to when its resting centre is distance away from the pointer.</summary>
+	internal static double Magnified(double baseSize, double magnification, double distance)
+	{
+		var spread = baseSize * 2.6;
+		if (distance >= spread)
+		{
+			return baseSize;
+		}
+
+		// A raised-cosine falloff gives the full magnification at the slot centre,
+		// half of it at spread/2, and none at spread. With a base of 48 and
+		// magnification 1.8, that is 86.4, 67.2 and 48.
+		return baseSize * (1 + (magnification - 1) * (Math.Cos(Math.PI * distance / spread) + 1) / 2);
+	}
+
+	/// <summary>Moves one slot's size along its spring for dt seconds; true once it rests at target.</summary>
+	internal static bool Settle(ref double size, ref double velocity, double target, double dt)
+	{
+		// Integrate in steps small enough to stay stable, however slow the frames are.
+		var substeps = Math.Max(1, (int)Math.Ceiling(dt * 240));
+		// Each step is at most 1/240 s whatever the frame rate.
+		var step = dt / substeps;
+
+		// One damped spring per slot; use the velocity it left behind.
+		for (var k = 0; k < substeps; k++)
+		{
+			// The damping term 2·√k makes the spring critically damped for unit mass, so sizes
+			// settle without overshoot. With k = 2200 the damping is about 93.8.
+			var acceleration = Stiffness * (target - size)
+								- 2 * Math.Sqrt(Stiffness) * velocity;
+			velocity += acceleration * step;
+			size += velocity * step;
+		}
+
+		// Near-settled slots are snapped to the target so the loop can stop.
+		if (Math.Abs(target - size) < 0.05 && Math.Abs(velocity) < 2)
+		{
+			size = target;
+			velocity = 0;
+			return true;
+		}
+
+		return false;
 	}
 
 	private void Position()
