@@ -45,6 +45,106 @@ public sealed class StackWindow : Window
     /// <summary>The folder menu's own folder - opening one of its subfolders mustn't rebind it.</summary>
     public string? RootFolder { get; private set; }
 
+    public StackWindow()
+    {
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Topmost = true;
+        SizeToContent = SizeToContent.WidthAndHeight;
+        UseLayoutRounding = true;
+
+        // A bare face for the header buttons: the default chrome's grey and blue hover would
+        // clash with a dark panel. The hover tint is ApplyTheme's, read when the pointer arrives.
+        var face = new FrameworkElementFactory(typeof(Border));
+        face.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+        face.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+        face.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+        face.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+        var bare = new ControlTemplate(typeof(Button)) { VisualTree = face };
+        Button HeaderButton(object content)
+        {
+            var button = new Button
+            {
+                Content = content,
+                Template = bare,
+                Background = Brushes.Transparent,
+                Padding = new Thickness(8, 4, 8, 4),
+                VerticalAlignment = VerticalAlignment.Center,
+                Cursor = Cursors.Hand
+            };
+            button.MouseEnter += (_, _) => button.Background = _hover;
+            button.MouseLeave += (_, _) => button.Background = Brushes.Transparent;
+            return button;
+        }
+
+        _back = HeaderButton("\uE72B");
+        _back.FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        _back.FontSize = 12;
+        _back.ToolTip = "Back";
+        _back.Visibility = Visibility.Collapsed;
+        _back.Click += Back_Click;
+        var open = HeaderButton("Open in Explorer");
+        open.FontSize = 12;
+        // ApplyTheme colours only the back button, so this one borrows its colour.
+        open.SetBinding(ForegroundProperty, new System.Windows.Data.Binding(nameof(Foreground)) { Source = _back });
+        open.Click += Open_Click;
+        _title = new TextBlock
+        {
+            FontSize = 14,
+            FontWeight = FontWeights.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(6, 0, 6, 0)
+        };
+        // Capped at the grid's width, so a long folder name is trimmed rather than widening the popup.
+        var header = new DockPanel { MaxWidth = Columns * TileWidth, Margin = new Thickness(4, 2, 4, 6) };
+        DockPanel.SetDock(_back, Dock.Left);
+        DockPanel.SetDock(open, Dock.Right);
+        header.Children.Add(_back);
+        header.Children.Add(open);
+        header.Children.Add(_title);
+
+        // Five 100-wide tiles to a row, and at most four rows before the grid scrolls.
+        _grid = new WrapPanel { Width = Columns * TileWidth };
+        _scroller = new ScrollViewer
+        {
+            Content = _grid,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            MaxHeight = TileHeight * 4
+        };
+        // As wide as the grid, so an empty folder does not shrink the popup.
+        _empty = new TextBlock
+        {
+            Text = "This folder is empty",
+            Width = Columns * TileWidth,
+            TextAlignment = TextAlignment.Center,
+            Opacity = 0.6,
+            Margin = new Thickness(0, 36, 0, 36)
+        };
+
+        _pop = new ScaleTransform(1, 1);
+        _panel = new Border
+        {
+            CornerRadius = new CornerRadius(12),
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(8),
+            // Room for the pop's overshoot, which would otherwise be clipped at the window's edge.
+            Margin = new Thickness(6),
+            // Grows out of the bottom centre, where the dock tile is.
+            RenderTransformOrigin = new Point(0.5, 1),
+            RenderTransform = _pop,
+            Child = new StackPanel { Children = { header, _scroller, _empty } }
+        };
+        Content = _panel;
+
+        Deactivated += Window_Deactivated;
+        KeyDown += Window_KeyDown;
+    }
+
     public void ShowFolder(string folder, double anchorX, double bottom, bool dark)
     {
         RootFolder = folder;
