@@ -74,14 +74,7 @@ public sealed partial class DockWindow
             IconOverrides.Reset();
             AppCatalog.ResetIcons(Dispatcher);
         }
-        _dark = settings.Theme switch
-        {
-            DockTheme.Light => false,
-            DockTheme.Dark => true,
-            _ => Microsoft.Win32.Registry.CurrentUser
-                     .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")
-                     ?.GetValue("AppsUseLightTheme") is int light && light == 0,
-        };
+        _dark = SettingsWindow.IsDark;
         _bar.Background = new SolidColorBrush(_dark ? Color.FromArgb(176, 44, 44, 46) : Color.FromArgb(184, 248, 248, 250));
         _bar.BorderBrush = new SolidColorBrush(_dark ? Color.FromArgb(64, 255, 255, 255) : Color.FromArgb(160, 255, 255, 255));
         _display = Displays.Resolve(settings.Display)!;

@@ -141,7 +141,7 @@ public partial class SettingsWindow : Window
 
     // --- Appearance -------------------------------------------------------
 
-    private static bool IsDark => Settings.Theme switch
+    internal static bool IsDark => Settings.Theme switch
     {
         DockTheme.Light => false,
         DockTheme.Dark => true,
