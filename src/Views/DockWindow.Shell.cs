@@ -206,7 +206,7 @@ public sealed partial class DockWindow
         // The pointer on the dock (a magnified icon rises above the bar) or at the edge, or anything
         // the dock opened, keeps it up.
         var held = atEdge || IsMouseOver || pointer.X >= bar.Left && pointer.X < bar.Right && pointer.Y >= bar.Top
-                   || _menu?.IsOpen == true || _preview.IsVisible || _stack.IsVisible;
+                   || _menu?.IsOpen == true || _preview.IsVisible || _stack?.IsVisible == true;
         if (!held && (settings.AutoHideDock || WindowTracker.ForegroundOverlaps(bar)))
             Slide(true);
     }

@@ -32,7 +32,8 @@ public sealed partial class DockWindow : Window
     };
     private readonly TranslateTransform _slide = new();
     private readonly PreviewWindow _preview = new();
-    private readonly StackWindow _stack = new();
+    /// <summary>Made when a folder is first opened, and again after Alt+F4 has closed it.</summary>
+    private StackWindow? _stack;
     private readonly DispatcherTimer _refresh = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer _hover = new() { Interval = TimeSpan.FromMilliseconds(400) };
     private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -83,6 +84,8 @@ public sealed partial class DockWindow : Window
         };
         SourceInitialized += (_, _) => OnSourceInitialized();
         ContentRendered += (_, _) => OnShown();
+        // Shutdown closes the window before App's cleanup, which then finds no MainWindow.
+        Closing += (_, _) => ReleaseShell();
     }
 
     public void AddPin(PinnedApp pin)
@@ -118,7 +121,16 @@ public sealed partial class DockWindow : Window
         Win32.ForceForeground(new System.Windows.Interop.WindowInteropHelper(_settings).Handle);
     }
 
-    public void ToggleSearch() => (_spotlight ??= new SpotlightWindow()).Toggle(_dark);
+    public void ToggleSearch()
+    {
+        // Alt+F4 closes the panel for good, so a closed one is forgotten as Settings is.
+        if (_spotlight == null)
+        {
+            _spotlight = new SpotlightWindow();
+            _spotlight.Closed += (_, _) => _spotlight = null;
+        }
+        _spotlight.Toggle(_dark);
+    }
 
     // A Launchpad closes itself when dismissed, so a visible one is toggled and otherwise a new one opens.
     private void ToggleLaunchpad() => (_launchpad is { IsVisible: true } ? _launchpad : _launchpad = new LaunchpadWindow(this)).Toggle();
@@ -245,10 +257,26 @@ public sealed partial class DockWindow : Window
 
     private static ImageSource? IconOf(Item item)
     {
-        if (item.Icon != null) return IconOverrides.Named(item.Icon);
+        if (item.Icon != null) return IconOverrides.Named(item.Icon) ?? WindowsIcon(item.Icon);
         if (item.Path != null && Directory.Exists(item.Path))
             return IconOverrides.For(item.Path) ?? IconService.Get(item.Path);
         return IconOverrides.ForApp(item.Path, item.App?.ExeName, item.App?.Aumid);
+    }
+
+    /// <summary>Windows' own icon for a control the set has no art for, as the Windows set's card shows.</summary>
+    private static ImageSource? WindowsIcon(string icon)
+    {
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        return icon switch
+        {
+            "start" => IconService.Get(Path.Combine(windows, "explorer.exe")),
+            "desktop" => IconService.Get(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)),
+            "applications" => IconService.Get("shell:AppsFolder"),
+            "search" => IconService.Get("shell:SearchHomeFolder"),
+            "settings" => IconService.Get(Path.Combine(windows, "System32", "control.exe")),
+            // Not kept: the bin's own icon shows whether it is full.
+            _ => IconService.Get("shell:RecycleBinFolder", cache: false),
+        };
     }
 
     private void Relayout()
@@ -351,10 +379,15 @@ public sealed partial class DockWindow : Window
         if (Directory.Exists(item.Path))
         {
             // A second click on the open folder closes its stack.
-            if (_stack.IsVisible && string.Equals(_stack.RootFolder, item.Path, StringComparison.OrdinalIgnoreCase))
+            if (_stack is { IsVisible: true } && string.Equals(_stack.RootFolder, item.Path, StringComparison.OrdinalIgnoreCase))
                 _stack.Dismiss();
             else
             {
+                if (_stack == null)
+                {
+                    _stack = new StackWindow();
+                    _stack.Closed += (_, _) => _stack = null;
+                }
                 var (x, bottom) = Anchor(item);
                 _stack.ShowFolder(item.Path, x, bottom, _dark);
             }
