@@ -20,7 +20,7 @@ public static class BugReportService
         {
             report_id = reportId,
             status = "Open",
-            product = "Example Vendor",
+            product = Product.Name,
             version = Product.Version,
             created_utc = DateTime.UtcNow,
             windows = Environment.OSVersion.VersionString,
@@ -36,7 +36,7 @@ public static class BugReportService
               "Report: " + reportId + "\nStatus: Open\n\n" +
               "Computer / GPU / driver:\nSteps to reproduce:\nExpected result:\n" +
               "Actual result:\nDoes safe mode work?\n\n" +
-              "Review this archive before sharing with sales@vendor.example.\n" +
+              "Review this archive before sharing with " + Product.SupportEmail + ".\n" +
               "No report has been uploaded. Settings, license data and screenshots are excluded.\n");
 
         foreach (var name in new[] { "harbor.log", "harbor.old.log" })

@@ -90,9 +90,12 @@ public static class SceneService
             string copy = Path.Combine(dir, Path.GetFileName(picture));
             File.Copy(picture, copy, true);
             SetWallpaper(copy);
-            // Without a saved copy of the user's lock screen it could not come back, so it is left alone.
-            if (settings.UserLockScreen != null) await SetLockScreen(copy);
+            // The part is shown once the wallpaper is: a lock screen that can't be set (one managed
+            // by policy) must not have every tick set the wallpaper again.
             _shown = Parts[part];
+            // Without a saved copy of the user's lock screen it could not come back, so it is left alone.
+            try { if (settings.UserLockScreen != null) await SetLockScreen(copy); }
+            catch (Exception ex) { Log.Error("Could not set the lock screen", ex); }
             Log.Info($"Scene: {settings.ActiveIconTheme} {_shown}");
         }
         catch (Exception ex) { Log.Error("Could not show the scene", ex); }

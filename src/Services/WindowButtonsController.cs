@@ -176,6 +176,8 @@ public sealed class WindowButtonsController : IDisposable
         if (_foregroundHook != nint.Zero) Win32.UnhookWinEvent(_foregroundHook);
         _foregroundHook = nint.Zero;
         _keepOnTop.Stop();
+        // A recheck still pending would put a new overlay up after the hooks are gone.
+        _recheck?.Stop();
         Detach();
         _overlay?.Close();
         _overlay = null;
