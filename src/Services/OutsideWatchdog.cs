@@ -67,7 +67,7 @@ public static class OutsideWatchdog
     /// the policy must be used as a pair.
     /// </summary>
     const int PROC_THREAD_ATTRIBUTE_DESKTOP_APP_POLICY = 0x00020012;
-    const uint DESKTOP_APP_BREAKAWAY_ENABLE_PROCESS_TREE = 0x2;
+    const uint DESKTOP_APP_BREAKAWAY_ENABLE_PROCESS_TREE = 0x1;
     const uint EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
     const uint CREATE_NO_WINDOW = 0x08000000;
 

@@ -59,8 +59,8 @@ public static class WindowActions
     /// preserving its size and z-order.</summary>
     public static void Center(IntPtr hwnd)
     {
-        // The restore is posted, not sent, so the rect read next can still be the maximized one.
-        if (Win32.IsZoomed(hwnd)) SysCommand(hwnd, Win32.SC_RESTORE);   // can't center a maximized window's own rect meaningfully
+        // The restore is sent, not posted, so the rect read next is the restored one.
+        if (Win32.IsZoomed(hwnd)) Win32.SendMessage(hwnd, Win32.WM_SYSCOMMAND, Win32.SC_RESTORE, 0);   // can't center a maximized window's own rect meaningfully
         if (!Win32.GetWindowRect(hwnd, out var r)) return;
         var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
         var monitor = Win32.MonitorFromWindow(hwnd, Win32.MONITOR_DEFAULTTONEAREST);
