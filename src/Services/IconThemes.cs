@@ -145,7 +145,7 @@ public static class IconThemes
             color = parsed;
         }
         // Strength is clamped to 0..1; a missing or non-numeric value gives 0.5.
-        double strength = e.TryGetProperty("strength", out var p) && p.TryGetDouble(out var value)
+        double strength = e.TryGetProperty("strength", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetDouble(out var value)
             ? Math.Clamp(value, 0, 1)
             : .5;
         return new AppIconStyle(mode, color, strength);

@@ -21,6 +21,7 @@ public static class MediaService
 {
     private static GlobalSystemMediaTransportControlsSessionManager? _manager;
     private static GlobalSystemMediaTransportControlsSession? _session;
+    private static int _reads;
 
     /// <summary>The track right now, or <c>null</c> when nothing is playing.</summary>
     public static NowPlaying? Current { get; private set; }
@@ -93,6 +94,7 @@ public static class MediaService
     {
         // The session is copied first, so a switch during the await reads one session throughout.
         var s = _session;
+        int read = Interlocked.Increment(ref _reads);
         NowPlaying? now = null;
 
         if (s is not null)
@@ -122,8 +124,10 @@ public static class MediaService
             }
         }
 
-        // Current is set and listeners are told even when reading failed, so the dock falls back
-        // to showing nothing.
+        // An older read that finishes after a newer one is dropped, so it cannot bring back a stale
+        // track. Current is set and listeners are told even when reading failed, so the dock falls
+        // back to showing nothing.
+        if (read != Volatile.Read(ref _reads)) return;
         Current = now;
         try { Changed?.Invoke(now); }
         catch (Exception ex) { Log.Error("Now Playing listener failed", ex); }

@@ -65,7 +65,7 @@ public sealed class PreviewWindow : Window
         // Only windows that still exist, and never so many that the flyout
         // runs off BOTH screen edges — wrap-to-a-second-row needs measured
         // DWM thumbnail geometry, so instead cap the count to what fits.
-        int fit = (int)Math.Floor((SystemParameters.PrimaryScreenWidth - 40 - Pad + Gap) / (ThumbWidth + Pad + Gap));
+        int fit = (int)Math.Floor((SystemParameters.PrimaryScreenWidth - 40 - Pad * 2 + Gap) / (ThumbWidth + Gap));
         // Math.Max keeps at least one window even on a screen too narrow for one. Closed handles
         // are dropped before the cap, so up to the cap of still-open windows are shown.
         _windows = windows.Where(Win32.IsWindow).Take((int)Math.Max(1, Math.Min(MaxWindows, fit))).ToList();
@@ -167,6 +167,8 @@ public sealed class PreviewWindow : Window
                 refresh.Tick += (_, _) =>
                 {
                     refresh.Stop();
+                    // A flyout the user has left, or one now showing another app, is not brought back.
+                    if (!IsVisible || !_windows.Contains(hwnd)) return;
                     var remaining = _windows.Where(Win32.IsWindow).ToList();
                     if (remaining.Count == 0) { Dismiss(); return; }
                     // Passing the current center and bottom re-anchors the narrower flyout where

@@ -145,9 +145,9 @@ public partial class SettingsWindow : Window
     {
         DockTheme.Light => false,
         DockTheme.Dark => true,
-        _ => Microsoft.Win32.Registry.CurrentUser
-                 .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")
-                 ?.GetValue("AppsUseLightTheme") is int light && light == 0,
+        _ => Microsoft.Win32.Registry.GetValue(
+                 @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize",
+                 "AppsUseLightTheme", null) is int light && light == 0,
     };
 
     /// <summary>Fluent palette so the custom-drawn controls match the window backdrop.</summary>
