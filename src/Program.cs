@@ -208,10 +208,10 @@ public static class Program
         new System.Threading.Thread(() =>
         {
             // Until the dock takes over, or the user has clearly not logged on.
-            var give_up = DateTime.UtcNow.AddSeconds(30);
+            var giveUp = DateTime.UtcNow.AddSeconds(30);
             // Re-hides the taskbar every 50 ms for up to 30 s, because explorer may create or show
             // its windows again during logon.
-            while (!DockOwnsTaskbar && DateTime.UtcNow < give_up)
+            while (!DockOwnsTaskbar && DateTime.UtcNow < giveUp)
             {
                 try
                 {

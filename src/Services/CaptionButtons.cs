@@ -51,9 +51,9 @@ public static class CaptionButtons
         // buttons are 72 px, and the group is 216 px wide.
         double scale = Math.Max(1u, Win32.GetDpiForWindow(hwnd)) / 96.0;
         double buttonWidth = Math.Round(48.0 * scale);
-        double top = TitleBarHeight(glass, buttonWidth, scale);
+        double height = TitleBarHeight(glass, buttonWidth, scale);
         double left = glass.Right - 3 * buttonWidth;
-        return new Rect(left, glass.Top, 3 * buttonWidth, top);
+        return new Rect(left, glass.Top, 3 * buttonWidth, height);
     }
 
     private static double TitleBarHeight(RECT frame, double button, double scale)

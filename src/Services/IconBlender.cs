@@ -84,10 +84,10 @@ public static class IconBlender
                             Lerp(fillDark.Item3, fillLight.Item3, lum));
 
                 // Mono replaces the colour outright rather than toward it.
-                double w1 = style.Mode == "mono" ? 1 : k;
-                nr = Lerp(R, fill.Item1, w1);
-                ng = Lerp(G, fill.Item2, w1);
-                nb = Lerp(B, fill.Item3, w1);
+                double weight = style.Mode == "mono" ? 1 : k;
+                nr = Lerp(R, fill.Item1, weight);
+                ng = Lerp(G, fill.Item2, weight);
+                nb = Lerp(B, fill.Item3, weight);
             }
 
             // Only the colour bytes are written; alpha in px[i + 3] keeps its original value.

@@ -70,7 +70,7 @@ public static class IconOverrides
         // The exe name is compared without its extension, so "code.exe" matches an "apps/code.png"
         // entry.
         string? exe = exeName is null ? null : Path.GetFileNameWithoutExtension(exeName);
-        string? protocol = null;
+        string? appId = null;
         string? shortcut = null;
 
         // An AppsFolder item names its app directly; one with a further path part names a shortcut.
@@ -83,7 +83,7 @@ public static class IconOverrides
             if (rest.Contains('\\'))
                 shortcut = Path.GetFileNameWithoutExtension(rest);
             else
-                protocol = rest;
+                appId = rest;
         }
         else if (path != null &&
                  (path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
@@ -99,7 +99,7 @@ public static class IconOverrides
             if (string.Equals(exe, name, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(shortcut, name, StringComparison.OrdinalIgnoreCase)
                 || aumid?.Contains(name, StringComparison.OrdinalIgnoreCase) == true
-                || protocol?.Contains(name, StringComparison.OrdinalIgnoreCase) == true)
+                || appId?.Contains(name, StringComparison.OrdinalIgnoreCase) == true)
                 return Load(file);
         }
         return null;

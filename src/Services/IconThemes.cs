@@ -115,9 +115,9 @@ public static class IconThemes
                 {
                     name = s;
                 }
-                if (doc.RootElement.TryGetProperty("basedOn", out var b) && b.GetString() is { Length: > 0 } base_)
+                if (doc.RootElement.TryGetProperty("basedOn", out var b) && b.GetString() is { Length: > 0 } parent)
                 {
-                    basedOn = base_;
+                    basedOn = parent;
                 }
                 if (doc.RootElement.TryGetProperty("appIcons", out var e) && e.ValueKind == JsonValueKind.Object)
                 {

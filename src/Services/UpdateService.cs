@@ -143,15 +143,15 @@ internal static class UpdateService
             using (var downloadTimeout = CancellationTokenSource.CreateLinkedTokenSource(Lifetime.Token))
             {
                 downloadTimeout.CancelAfter(TimeSpan.FromMinutes(10));
-                using var download2 = await Client.GetAsync(release.Url,
+                using var downloadResponse = await Client.GetAsync(release.Url,
                     HttpCompletionOption.ResponseHeadersRead, downloadTimeout.Token);
-                download2.EnsureSuccessStatusCode();
-                long? length = download2.Content.Headers.ContentLength;
+                downloadResponse.EnsureSuccessStatusCode();
+                long? length = downloadResponse.Content.Headers.ContentLength;
                 // A declared Content-Length must equal the manifest size exactly; without one, the
                 // loop below still caps the byte count.
                 if (length is long known && known != release.Bytes)
                     throw new InvalidDataException("The update size does not match.");
-                await using (var input = await download2.Content.ReadAsStreamAsync(downloadTimeout.Token))
+                await using (var input = await downloadResponse.Content.ReadAsStreamAsync(downloadTimeout.Token))
                 await using (var output = new FileStream(installer, FileMode.CreateNew, FileAccess.Write,
                            FileShare.None, 81920, useAsync: true))
                 {

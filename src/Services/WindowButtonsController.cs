@@ -429,8 +429,8 @@ public sealed class WindowButtonsController : IDisposable
         // A remembered layout for this kind of window puts the overlay down right away; the
         // live detection below confirms it or moves it to the right place.
         string? restoreKey = null;
-        if (Win32.GetWindowRect(hwnd, out var preview) && !Win32.IsIconic(hwnd)
-            && !IsFullScreen(hwnd, preview))
+        if (Win32.GetWindowRect(hwnd, out var before) && !Win32.IsIconic(hwnd)
+            && !IsFullScreen(hwnd, before))
         {
             restoreKey = LayoutKey(hwnd);
             // A stored layout is an offset from the right edge: with a window right edge of 1900
@@ -441,8 +441,8 @@ public sealed class WindowButtonsController : IDisposable
                     _lastTitleBar = remembered;
                 // The provisional placement uses the window's rectangle from before the background
                 // work.
-                ShowAt(hwnd, new Rect(preview.Right - cached.X, preview.Top + cached.Y,
-                    cached.Width, cached.Height), preview);
+                ShowAt(hwnd, new Rect(before.Right - cached.X, before.Top + cached.Y,
+                    cached.Width, cached.Height), before);
             }
         }
 
@@ -474,8 +474,8 @@ public sealed class WindowButtonsController : IDisposable
 
         // Only a layout measured while the window stayed put is remembered; if it moved in
         // the meantime, detect again where it is now.
-        bool fresh = preview.Left == after.Left && preview.Top == after.Top
-            && preview.Right == after.Right && preview.Bottom == after.Bottom;
+        bool fresh = before.Left == after.Left && before.Top == after.Top
+            && before.Right == after.Right && before.Bottom == after.Bottom;
         if (restoreKey is not null && fresh && Plausible(layout))
             Remember(restoreKey, layout);
         else if (!fresh)

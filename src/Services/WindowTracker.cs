@@ -11,8 +11,8 @@ namespace Harbor.Services;
 /// and background plumbing stay out of the dock.
 ///
 /// UWP apps are hosted by ApplicationFrameHost.exe, so for those the real owner is found among the
-/// window's children. Each window's app id comes from its UAM AppId (the per-window PKey first, the
-/// launched process's whole-process AppId as the fallback) rather than the exe path.
+/// window's children. Each window's app id comes from its AppUserModelID (the per-window PKey
+/// first, the launched process's whole-process AppId as the fallback) rather than the exe path.
 /// </summary>
 public static class WindowTracker
 {
@@ -83,7 +83,7 @@ public static class WindowTracker
     {
         final = true;
         var ownExe = ExePath(pid, exeByPid);
-        var uam = WindowAumid(hwnd);
+        var aumid = WindowAumid(hwnd);
         if (ownExe is not null && Path.GetFileName(ownExe).Equals(FrameHostExe, StringComparison.OrdinalIgnoreCase))
         {
             uint childPid = 0;
@@ -100,16 +100,16 @@ public static class WindowTracker
             // all.
             if (childPid == 0)
             {
-                final = uam is not null; // no hosted app window yet — settled only if the window carries its own AUMID
-                return new Identity(null, uam);
+                final = aumid is not null; // no hosted app window yet — settled only if the window carries its own AUMID
+                return new Identity(null, aumid);
             }
             // The AUMID set on the window wins. Otherwise use the hosted process's launch AUMID,
             // not the host's.
-            return new Identity(ExePath(childPid, exeByPid), uam ?? ProcessAumid(childPid));
+            return new Identity(ExePath(childPid, exeByPid), aumid ?? ProcessAumid(childPid));
         }
         // Ordinary windows fall back to their own process's launch AUMID when the window carries
         // none.
-        return new Identity(ownExe, uam ?? ProcessAumid(pid));
+        return new Identity(ownExe, aumid ?? ProcessAumid(pid));
     }
 
     /// <summary>True when the foreground window belongs to another process, shares the dock's

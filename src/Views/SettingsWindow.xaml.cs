@@ -734,9 +734,9 @@ public partial class SettingsWindow : Window
             string temp = Path.Combine(Path.GetTempPath(), $"Harbor-report-{Guid.NewGuid():N}.zip");
             try
             {
-                string folder = BugReportService.Export(temp);
+                string reportId = BugReportService.Export(temp);
                 File.Move(temp, dialog.FileName, overwrite: true);
-                MessageBox.Show(this, "Report " + folder + " saved.\n\nReview the ZIP and fill in REPRODUCTION.txt before sharing with support@publisher.example. Logs may contain application names or error details. Nothing was uploaded.", "Harbor bug report");
+                MessageBox.Show(this, "Report " + reportId + " saved.\n\nReview the ZIP and fill in REPRODUCTION.txt before sharing with support@publisher.example. Logs may contain application names or error details. Nothing was uploaded.", "Harbor bug report");
             }
             finally { File.Delete(temp); }
         }
