@@ -67,9 +67,9 @@ public static class CaptionButtons
         IntPtr screen = Win32.GetDC(IntPtr.Zero);
         try
         {
-            // 0xFFFFFFFF means the pixel couldn't be read, so the default 48-DIP height is used.
+            // CLR_INVALID means the pixel couldn't be read, so the default 48-DIP height is used.
             uint reference = Win32.GetPixel(screen, x, first);
-            if (reference == 0xFFFFFFFF) return Math.Round(48.0 * scale);
+            if (reference == Win32.CLR_INVALID) return Math.Round(48.0 * scale);
             for (int y = first + 1; y < end; y++)
             {
                 uint current = Win32.GetPixel(screen, x, y);

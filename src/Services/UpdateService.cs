@@ -122,12 +122,12 @@ internal static class UpdateService
                 return;
             }
 
-            SetStatus($"Harbor Dock {release.Version} is available ({channel}).");
+            SetStatus($"{Product.Name} {release.Version} is available ({channel}).");
             // A background check that finds the same release already offered only updates Status
             // and does not prompt again.
             if (!interactive && _notifiedVersion == channel + ":" + release.Version) return;
             _notifiedVersion = channel + ":" + release.Version;
-            if (Show(owner, Status + "\n\n" + release.Notes + "\n\nDownload and install now? Harbor Dock will restart; your settings are kept.",
+            if (Show(owner, Status + "\n\n" + release.Notes + "\n\nDownload and install now? " + Product.Name + " will restart; your settings are kept.",
                     MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                 return;
 
@@ -215,8 +215,8 @@ internal static class UpdateService
     }
 
     private static MessageBoxResult Show(Window? owner, string text, MessageBoxButton buttons)
-        => owner is null ? MessageBox.Show(text, "Harbor Dock", buttons, MessageBoxImage.Information)
-                         : MessageBox.Show(owner, text, "Harbor Dock", buttons, MessageBoxImage.Information);
+        => owner is null ? MessageBox.Show(text, Product.Name, buttons, MessageBoxImage.Information)
+                         : MessageBox.Show(owner, text, Product.Name, buttons, MessageBoxImage.Information);
 
     private static async Task<byte[]> ReadLimitedAsync(HttpResponseMessage response, int max,
         CancellationToken token)

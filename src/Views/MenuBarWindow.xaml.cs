@@ -13,7 +13,7 @@ public partial class MenuBarWindow : Window
 {
     public const double BarHeight = 28;
 
-    private readonly AppBarService _appBar = new(1u);
+    private readonly AppBarService _appBar = new(Win32.ABE_TOP);
     private readonly DispatcherTimer _timer;
     /// <summary>
     /// Held in a field so the delegate passed to SetWinEventHook stays reachable; a collected
@@ -696,7 +696,7 @@ public partial class MenuBarWindow : Window
         if (!string.IsNullOrEmpty(media.SourceApp))
         {
             menu.Items.Add(new System.Windows.Controls.Separator());
-            menu.Items.Add(Item("Show Player", () => SystemActions.Open($@"shell:AppsFolder\{media.SourceApp}")));
+            menu.Items.Add(Item("Show Player", () => SystemActions.Open(AppCatalog.AppsFolderPrefix + media.SourceApp)));
         }
         Open(menu);
     }

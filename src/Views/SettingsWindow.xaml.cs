@@ -59,11 +59,11 @@ public partial class SettingsWindow : Window
         SidebarVersion.Text = AboutVersion.Text = "Version " + Product.Version + (Program.SafeMode ? " · SAFE MODE" : Program.SoftwareRendering ? " · SOFTWARE RENDERING" : Program.NoShell ? " · NO SHELL" : "");
         SidebarLogo.Source = IconOverrides.AppIcon();
         AboutLogo.Source = IconOverrides.Logo();
-        AboutTagline.Text = "A beautiful, macOS-style dock for Windows.";
-        AboutPublisher.Text = "by Example Publisher";
+        AboutTagline.Text = Product.Tagline;
+        AboutPublisher.Text = "by " + Product.Publisher;
         AboutCopyright.Text = Product.Copyright;
-        SupportSubtitle.Text = "Write to support@publisher.example. We read every message.";
-        WebsiteSubtitle.Text = "https://publisher.example".Replace("https://", "");
+        SupportSubtitle.Text = "Write to " + Product.SupportEmail + ". We read every message.";
+        WebsiteSubtitle.Text = Product.Website.Replace("https://", "");
         // The rating row only makes sense for a packaged install, so both the row and its divider
         // are hidden otherwise.
         RateRow.Visibility = RateDivider.Visibility = LicenseService.IsPackaged ? Visibility.Visible : Visibility.Collapsed;
@@ -303,7 +303,7 @@ public partial class SettingsWindow : Window
         }).ToList();
         // The Windows card is always appended last. It takes its icons from system executables
         // rather than from a theme folder.
-        sets.Add(new { Name = "Windows", Icons = WindowsPreview(), Tag = (string?)"Icons from Windows" });
+        sets.Add(new { Name = IconThemes.WindowsIcons, Icons = WindowsPreview(), Tag = (string?)"Icons from Windows" });
 
         foreach (var set in sets)
             IconSetsPanel.Children.Add(IconSetCard(set.Name, set.Icons, set.Tag, string.Equals(set.Name, Settings.ActiveIconTheme, StringComparison.OrdinalIgnoreCase)));
@@ -736,7 +736,7 @@ public partial class SettingsWindow : Window
             {
                 string reportId = BugReportService.Export(temp);
                 File.Move(temp, dialog.FileName, overwrite: true);
-                MessageBox.Show(this, "Report " + reportId + " saved.\n\nReview the ZIP and fill in REPRODUCTION.txt before sharing with support@publisher.example. Logs may contain application names or error details. Nothing was uploaded.", "Harbor bug report");
+                MessageBox.Show(this, "Report " + reportId + " saved.\n\nReview the ZIP and fill in REPRODUCTION.txt before sharing with " + Product.SupportEmail + ". Logs may contain application names or error details. Nothing was uploaded.", "Harbor bug report");
             }
             finally { File.Delete(temp); }
         }
@@ -843,9 +843,9 @@ public partial class SettingsWindow : Window
 
     private void OnEmailSupport(object sender, RoutedEventArgs e) => Open(Product.SupportMailto("Feedback"));
 
-    private void OnWebsite(object sender, RoutedEventArgs e) => Open("https://publisher.example");
+    private void OnWebsite(object sender, RoutedEventArgs e) => Open(Product.Website);
 
-    private void OnPrivacy(object sender, RoutedEventArgs e) => Open("https://publisher.example/harbor/privacy");
+    private void OnPrivacy(object sender, RoutedEventArgs e) => Open(Product.PrivacyUrl);
 
     private void OnRate(object sender, RoutedEventArgs e)
     {
@@ -866,7 +866,7 @@ public partial class SettingsWindow : Window
         /// <summary>
         /// Paths under shell:AppsFolder are shown as "Installed app" instead of the raw identifier.
         /// </summary>
-        public string Path => App.Path.StartsWith("shell:AppsFolder\\", StringComparison.OrdinalIgnoreCase)
+        public string Path => App.Path.StartsWith(AppCatalog.AppsFolderPrefix, StringComparison.OrdinalIgnoreCase)
             ? "Installed app" : App.Path;
     }
 
