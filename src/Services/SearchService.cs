@@ -74,23 +74,22 @@ public static class SearchService
                       $"FROM SystemIndex WHERE CONTAINS(System.ItemNameDisplay, '{containsExpr}') " +
                       "ORDER BY System.DateModified DESC";
 
-            object? conn = null;
+            dynamic? conn = null;
             try
             {
                 var connType = Type.GetTypeFromProgID("ADODB.Connection");
                 if (connType is null) return results;
 
                 conn = Activator.CreateInstance(connType)!;
-                dynamic c = conn;
-                c.Open("Provider=Search.CollatorDSO;Extended Properties='Application=Windows';");
-                object rs = c.Execute(sql);
+                conn.Open("Provider=Search.CollatorDSO;Extended Properties='Application=Windows';");
+                dynamic rs = conn.Execute(sql);
 
-                while (!(bool)((dynamic)rs).EOF && !token.IsCancellationRequested && results.Count < max)
+                while (!(bool)rs.EOF && !token.IsCancellationRequested && results.Count < max)
                 {
-                    string? url = ((dynamic)rs).Fields["System.ItemUrl"].Value as string;
-                    string? dir = ((dynamic)rs).Fields["System.ItemPathDisplay"].Value as string;
-                    string? name = ((dynamic)rs).Fields["System.ItemNameDisplay"].Value as string;
-                    string? type = ((dynamic)rs).Fields["System.ItemType"].Value as string;
+                    string? url = rs.Fields["System.ItemUrl"].Value as string;
+                    string? dir = rs.Fields["System.ItemPathDisplay"].Value as string;
+                    string? name = rs.Fields["System.ItemNameDisplay"].Value as string;
+                    string? type = rs.Fields["System.ItemType"].Value as string;
 
                     var path = PathFromItemUrl(url);
                     if (path is not null && !IsNoisePath(path))
@@ -104,9 +103,9 @@ public static class SearchService
                             Target = path
                         });
                     }
-                    ((dynamic)rs).MoveNext();
+                    rs.MoveNext();
                 }
-                ((dynamic)rs).Close();
+                rs.Close();
             }
             catch (Exception ex)
             {
@@ -116,7 +115,7 @@ public static class SearchService
             {
                 if (conn is not null)
                 {
-                    try { ((dynamic)conn).Close(); } catch { }
+                    try { conn.Close(); } catch { }
                     // The COM object is released here so the connection does not wait for garbage
                     // collection, even when the query threw.
                     Marshal.FinalReleaseComObject(conn);

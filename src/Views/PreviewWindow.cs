@@ -22,7 +22,7 @@ public sealed class PreviewWindow : Window
     private const double Pad = 10;
     private const double TitleHeight = 28;
     private const double Gap = 8;
-    private const double MaxWindows = 8;
+    private const int MaxWindows = 8;
 
     private readonly Canvas _canvas = new();
     private readonly DispatcherTimer _watch;
@@ -68,7 +68,7 @@ public sealed class PreviewWindow : Window
         int fit = (int)Math.Floor((SystemParameters.PrimaryScreenWidth - 40 - Pad * 2 + Gap) / (ThumbWidth + Gap));
         // Math.Max keeps at least one window even on a screen too narrow for one. Closed handles
         // are dropped before the cap, so up to the cap of still-open windows are shown.
-        _windows = windows.Where(Win32.IsWindow).Take((int)Math.Max(1, Math.Min(MaxWindows, fit))).ToList();
+        _windows = windows.Where(Win32.IsWindow).Take(Math.Max(1, Math.Min(MaxWindows, fit))).ToList();
         // A list with nothing left hides the flyout rather than showing an empty frame.
         if (_windows.Count == 0)
         {

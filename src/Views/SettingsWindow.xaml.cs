@@ -466,7 +466,7 @@ public partial class SettingsWindow : Window
             Path.Combine(windows, "regedit.exe"),
             Path.Combine(windows, "System32", "control.exe"),
             Path.Combine(windows, "System32", "taskmgr.exe"),
-        }.Select(path => (ImageSource?)IconService.Get(path, 192, true)).ToList();
+        }.Select(path => IconService.Get(path, 192, true)).ToList();
     }
 
     private void OnOpenThemesFolder(object sender, RoutedEventArgs e)
