@@ -28,11 +28,10 @@ public static class Product
     /// </summary>
     public static string SupportMailto(string subject)
     {
-        string to = SupportEmail;
         // The leading blank lines leave room for the user to write above the version footer.
         string body = $"\n\n---\n{Name} {Version} on Windows {Environment.OSVersion.Version}";
         // Subject and body are escaped separately, so a subject holding & or ? cannot break the
         // query string.
-        return $"mailto:{to}?subject={Uri.EscapeDataString($"{Name} {Version}: {subject}")}&body={Uri.EscapeDataString(body)}";
+        return $"mailto:{SupportEmail}?subject={Uri.EscapeDataString($"{Name} {Version}: {subject}")}&body={Uri.EscapeDataString(body)}";
     }
 }
